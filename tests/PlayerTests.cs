@@ -1,49 +1,208 @@
 using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
+using Microsoft.Web.WebView2.WinForms;
 using Xunit;
 
 namespace CloudMonitor.Tests;
 
-public class PlayerTests
+/// <summary>
+/// Each test runs Form1 as Program does, on the display, against a TestServer, and looks at its
+/// forms from the test's thread.
+/// </summary>
+public class PlayerTests : IDisposable
 {
-    /// <summary>
-    /// Runs Form1 as Program does, on a display: once the monitor's heartbeat has arrived, the
-    /// next status answer says "exit", which must end Application.Run.
-    /// </summary>
+    private const string PlayerTitle = "CloudMonitor";
+    private const string DialogTitle = "Configurazione CloudMonitor";
+    private const string HeartbeatFromHall = "POST /api/heartbeat {\"MonitorCode\":\"HALL\"";
+
+    [Fact]
+    public void OnFirstStartTheDialogOpensAndEsciEndsTheProgram()
+    {
+        using var server = new TestServer(new AppConfig(), path => (200, "{}"));
+        WaitHandle player = StartPlayer();
+
+        Form dialog = WaitFor(DialogTitle);
+        dialog.Invoke((Action)dialog.CancelButton.PerformClick);
+
+        Assert.True(player.WaitOne(TimeSpan.FromSeconds(30)), "the program did not end");
+    }
+
+    [Fact]
+    public void SavingTheDialogKeepsOnlyAValidCodeAndSendsAHeartbeat()
+    {
+        using var server = new TestServer(new AppConfig(), path =>
+            (200, path.StartsWith("/api/check/") ? "{\"isValid\":" + (path == "/api/check/HALL" ? "true}" : "false}") : "{}"));
+        WaitHandle player = StartPlayer();
+
+        Form dialog = WaitFor(DialogTitle);
+        Save(dialog, "NOPE");
+        WaitFor(DialogTitle, d => d.Controls.OfType<Label>().Any(l => l.Text == "Codice monitor non valido."));
+        Save(dialog, " " + server.Url + "/player/HALL ");
+
+        Form form = WaitFor(PlayerTitle);
+        Assert.Equal("HALL", ConfigService.Load().MonitorCode);
+        Assert.Contains(server.Received, r => r.StartsWith(HeartbeatFromHall));
+        form.Invoke((Action)form.Close);
+        Assert.True(player.WaitOne(TimeSpan.FromSeconds(30)), "the player did not end");
+    }
+
+    [Fact]
+    public void ThePlayerShowsThePageAndFollowsTheRemoteStatus()
+    {
+        string answer = "{\"ok\":true,\"status\":\"spento\"}";
+        using var server = new TestServer(
+            new AppConfig { MonitorCode = "HALL", StatusCheckSeconds = 5 },
+            path => (200, answer));
+        WaitHandle player = StartPlayer();
+
+        WaitFor(PlayerTitle, f => BlackScreen(f).Visible && ShowsToast(f) &&
+            Page(f).Source == new Uri(server.Url + "/player/HALL"));
+        Assert.Equal(Screen.PrimaryScreen.DeviceName, ConfigService.Load().ScreenDeviceName);
+
+        answer = "{\"ok\":true,\"status\":\"attivo\",\"url\":\"" + server.Url + "/news\"}";
+        Form form = WaitFor(PlayerTitle, f => !BlackScreen(f).Visible &&
+            Page(f).Source == new Uri(server.Url + "/news"));
+        form.Invoke((Action)form.Close);
+        Assert.True(player.WaitOne(TimeSpan.FromSeconds(30)), "the player did not end");
+    }
+
     [Fact]
     public void TheExitCommandEndsThePlayerAfterItsHeartbeatArrived()
     {
+        bool exitSent = false;
         TestServer server = null;
         server = new TestServer(
             new AppConfig { MonitorCode = "HALL", StatusCheckSeconds = 5, HeartbeatSeconds = 10 },
-            path => path == "/api/status/HALL"
-                ? (200, server.Received.Any(r => r.StartsWith("POST /api/heartbeat {\"MonitorCode\":\"HALL\""))
-                    ? "{\"ok\":true,\"status\":\"attivo\",\"command\":\"exit\"}"
-                    : "{\"ok\":true,\"status\":\"attivo\"}")
-                : (200, ""));
+            path =>
+            {
+                if (path == "/api/status/HALL" && server.Received.Any(r => r.StartsWith(HeartbeatFromHall)))
+                {
+                    exitSent = true;
+                    return (200, "{\"ok\":true,\"status\":\"attivo\",\"command\":\"exit\"}");
+                }
+
+                return (200, "{\"ok\":true,\"status\":\"attivo\"}");
+            });
 
         using (server)
         {
-            Exception failure = null;
-            var player = new Thread(() =>
-            {
-                try
-                {
-                    Application.Run(new Form1());
-                }
-                catch (Exception ex)
-                {
-                    failure = ex;
-                }
-            });
-            player.SetApartmentState(ApartmentState.STA);
-            player.Start();
+            WaitHandle player = StartPlayer();
 
-            Assert.True(player.Join(TimeSpan.FromSeconds(30)), "the player did not exit");
-            Assert.Null(failure);
-            Assert.Contains("GET /api/status/HALL ", server.Received);
+            Assert.True(player.WaitOne(TimeSpan.FromSeconds(30)), "the player did not exit");
+            Assert.True(exitSent);
         }
     }
+
+    [Fact]
+    public void CtrlAltCOpensTheDialogAndEscapeEndsThePlayer()
+    {
+        using var server = new TestServer(new AppConfig { MonitorCode = "HALL" }, path => (200, "{}"));
+        WaitHandle player = StartPlayer();
+
+        WaitFor(PlayerTitle);
+        Press("ctrl+alt+c");
+        Form dialog = WaitFor(DialogTitle);
+        dialog.Invoke((Action)dialog.CancelButton.PerformClick);
+        WaitFor(PlayerTitle, f => Application.OpenForms.Cast<Form>().All(o => o.Text != DialogTitle));
+        Press("Escape");
+
+        Assert.True(player.WaitOne(TimeSpan.FromSeconds(30)), "Escape did not end the player");
+    }
+
+    /// <summary>
+    /// A test that failed may leave its forms open; they are closed, so the next player can run.
+    /// </summary>
+    public void Dispose()
+    {
+        foreach (Form form in Application.OpenForms.Cast<Form>().Reverse().Where(f => f.IsHandleCreated).ToArray())
+        {
+            form.BeginInvoke((Action)form.Close);
+        }
+    }
+
+    /// <summary>
+    /// Mono's WindowsFormsSynchronizationContext posts to the first thread that ran Windows Forms,
+    /// so every player runs on this one thread, one after the other.
+    /// </summary>
+    private static readonly BlockingCollection<Action> Runs = StartFormsThread();
+
+    private static BlockingCollection<Action> StartFormsThread()
+    {
+        var runs = new BlockingCollection<Action>();
+        var thread = new Thread(() =>
+        {
+            foreach (Action run in runs.GetConsumingEnumerable())
+            {
+                run();
+            }
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return runs;
+    }
+
+    private static WaitHandle StartPlayer()
+    {
+        var ended = new ManualResetEvent(false);
+        Runs.Add(() =>
+        {
+            try
+            {
+                Application.Run(new Form1());
+            }
+            finally
+            {
+                ended.Set();
+            }
+        });
+        return ended;
+    }
+
+    /// <summary>
+    /// Waits up to 20 seconds for the shown form with this title to meet the condition, which is
+    /// checked on the form's own thread.
+    /// </summary>
+    private static Form WaitFor(string title, Func<Form, bool> condition = null)
+    {
+        for (var watch = Stopwatch.StartNew(); watch.Elapsed < TimeSpan.FromSeconds(20); Thread.Sleep(100))
+        {
+            try
+            {
+                Form form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Text == title && f.Visible);
+                if (form != null && (condition == null || (bool)form.Invoke(condition, form)))
+                {
+                    return form;
+                }
+            }
+            catch (InvalidOperationException)
+            {
+                // The list of open forms changed while it was read; it is read again.
+            }
+        }
+
+        throw new TimeoutException("no form \"" + title + "\" as expected; open: " +
+            string.Join(", ", Application.OpenForms.Cast<Form>().Select(f => f.Text)));
+    }
+
+    private static void Save(Form dialog, string code)
+    {
+        dialog.Invoke((Action)(() =>
+        {
+            dialog.Controls.OfType<TextBox>().Single().Text = code;
+            dialog.AcceptButton.PerformClick();
+        }));
+    }
+
+    private static Panel BlackScreen(Form form) => form.Controls.OfType<Panel>().Single(p => p.Dock == DockStyle.Fill);
+
+    private static WebView2 Page(Form form) => form.Controls.OfType<WebView2>().Single();
+
+    private static bool ShowsToast(Form form) => form.Controls.OfType<Panel>()
+        .Any(p => p.Visible && p.Controls.OfType<Label>().Any(l => l.Text == "Per configurare premi CTRL + ALT + C"));
+
+    private static void Press(string keys) => Process.Start("xdotool", "key " + keys).WaitForExit();
 }

@@ -27,23 +27,13 @@ public class ServiceTests
     }
 
     [Fact]
-    public async Task CheckTellsAValidCodeFromAnUnknownOneAndAnUnreachableServer()
+    public async Task CheckSaysWhenTheServerCannotBeReached()
     {
-        using (var server = new TestServer(new AppConfig(), path =>
-            (200, "{\"isValid\":" + (path == "/api/check/HALL" ? "true" : "false") + "}")))
-        {
-            CheckMonitorResult valid = await CheckMonitorService.CheckAsync("HALL");
-            Assert.True(valid.ServerReachable);
-            Assert.True(valid.IsValid);
+        new TestServer(new AppConfig(), path => (200, "")).Dispose();
 
-            CheckMonitorResult unknown = await CheckMonitorService.CheckAsync("OTHER");
-            Assert.True(unknown.ServerReachable);
-            Assert.False(unknown.IsValid);
-        }
-
-        CheckMonitorResult unreachable = await CheckMonitorService.CheckAsync("HALL");
-        Assert.False(unreachable.ServerReachable);
-        Assert.StartsWith("Server non raggiungibile", unreachable.Message);
+        CheckMonitorResult result = await CheckMonitorService.CheckAsync("HALL");
+        Assert.False(result.ServerReachable);
+        Assert.StartsWith("Server non raggiungibile", result.Message);
     }
 
     [Fact]

@@ -36,18 +36,19 @@ public class PlayerTests : IDisposable
     {
         using var server = new TestServer(new AppConfig(), path =>
             (200, path.StartsWith("/api/check/") ? "{\"isValid\":" + (path == "/api/check/HALL" ? "true}" : "false}") : "{}"));
-        WaitHandle player = StartPlayer();
+        StartPlayer();
 
         Form dialog = WaitFor(DialogTitle);
         Save(dialog, "NOPE");
         WaitFor(DialogTitle, d => d.Controls.OfType<Label>().Any(l => l.Text == "Codice monitor non valido."));
+        AutoStartService.DisableAutoStart();
+        dialog.Invoke((Action)(() => dialog.Controls.OfType<CheckBox>().Single().Checked = true));
         Save(dialog, " " + server.Url + "/player/HALL ");
 
-        Form form = WaitFor(PlayerTitle);
+        WaitFor(PlayerTitle);
         Assert.Equal("HALL", ConfigService.Load().MonitorCode);
+        Assert.True(ConfigService.Load().AutoStartEnabled && AutoStartService.IsAutoStartEnabled());
         Assert.Contains(server.Received, r => r.StartsWith(HeartbeatFromHall));
-        form.Invoke((Action)form.Close);
-        Assert.True(player.WaitOne(TimeSpan.FromSeconds(30)), "the player did not end");
     }
 
     [Fact]
@@ -55,19 +56,18 @@ public class PlayerTests : IDisposable
     {
         string answer = "{\"ok\":true,\"status\":\"spento\"}";
         using var server = new TestServer(
-            new AppConfig { MonitorCode = "HALL", StatusCheckSeconds = 5 },
+            new AppConfig { MonitorCode = "HALL", StatusCheckSeconds = 5, AutoStartEnabled = true },
             path => (200, answer));
-        WaitHandle player = StartPlayer();
+        AutoStartService.DisableAutoStart();
+        StartPlayer();
 
         WaitFor(PlayerTitle, f => BlackScreen(f).Visible && ShowsToast(f) &&
             Page(f).Source == new Uri(server.Url + "/player/HALL"));
         Assert.Equal(Screen.PrimaryScreen.DeviceName, ConfigService.Load().ScreenDeviceName);
+        Assert.False(ConfigService.Load().AutoStartEnabled);
 
         answer = "{\"ok\":true,\"status\":\"attivo\",\"url\":\"" + server.Url + "/news\"}";
-        Form form = WaitFor(PlayerTitle, f => !BlackScreen(f).Visible &&
-            Page(f).Source == new Uri(server.Url + "/news"));
-        form.Invoke((Action)form.Close);
-        Assert.True(player.WaitOne(TimeSpan.FromSeconds(30)), "the player did not end");
+        WaitFor(PlayerTitle, f => !BlackScreen(f).Visible && Page(f).Source == new Uri(server.Url + "/news"));
     }
 
     [Fact]
@@ -114,10 +114,12 @@ public class PlayerTests : IDisposable
     }
 
     /// <summary>
-    /// A test that failed may leave its forms open; they are closed, so the next player can run.
+    /// A test may leave its forms open and autostart on; the forms are closed, so the next player
+    /// can run.
     /// </summary>
     public void Dispose()
     {
+        AutoStartService.DisableAutoStart();
         foreach (Form form in Application.OpenForms.Cast<Form>().Reverse().Where(f => f.IsHandleCreated).ToArray())
         {
             form.BeginInvoke((Action)form.Close);

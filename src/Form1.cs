@@ -66,7 +66,9 @@ public class Form1 : Form
         {
             if (!ShowSettingsPanel(required: true))
             {
-                Application.Exit();
+                // No message loop runs yet, so Application.Exit would not stop Application.Run
+                // from showing this form; the process is ended instead.
+                Environment.Exit(0);
                 return;
             }
         }
@@ -365,8 +367,12 @@ public class Form1 : Form
     private bool ShowSettingsPanel(bool required)
     {
         // The cursor is shown for the dialog and hidden again afterwards only if the player has
-        // already been built, since webView is null when this runs from the constructor.
-        Cursor.Show();
+        // already been built and hid it, since webView is null when this runs from the
+        // constructor; an unmatched Show would keep the cursor visible after a later Hide.
+        if (config.HideCursor && webView != null)
+        {
+            Cursor.Show();
+        }
 
         using Form settingsForm = new Form();
         settingsForm.Text = "Configurazione CloudMonitor";

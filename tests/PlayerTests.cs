@@ -23,12 +23,14 @@ public class PlayerTests : IDisposable
     public void OnFirstStartTheDialogOpensAndEsciEndsTheProgram()
     {
         using var server = new TestServer(new AppConfig(), path => (200, "{}"));
-        WaitHandle player = StartPlayer();
+        // The program ends its own process here, so it runs as one; Escape in the dialog is "Esci".
+        using Process program = Process.Start(new ProcessStartInfo(typeof(Form1).Assembly.Location) { UseShellExecute = false });
 
-        Form dialog = WaitFor(DialogTitle);
-        dialog.Invoke((Action)dialog.CancelButton.PerformClick);
+        Process.Start("xdotool", "search --sync --onlyvisible --name \"" + DialogTitle + "\" mousemove --window %1 5 5 key Escape")
+            .WaitForExit();
 
-        Assert.True(player.WaitOne(TimeSpan.FromSeconds(30)), "the program did not end");
+        Assert.True(program.WaitForExit(30000), "the program did not end");
+        Assert.Equal(0, program.ExitCode);
     }
 
     [Fact]

@@ -633,7 +633,7 @@ public class Form1 : Form
         int selectedIndex = -1;
         // With no saved device name, the warning is not shown; it appears only when a saved name
         // matches no connected screen.
-        bool saved = string.IsNullOrWhiteSpace(config.ScreenDeviceName);
+        bool savedScreenFound = string.IsNullOrWhiteSpace(config.ScreenDeviceName);
 
         for (int i = 0; i < screens.Length; i++)
         {
@@ -655,7 +655,7 @@ public class Form1 : Form
                 StringComparison.OrdinalIgnoreCase))
             {
                 selectedIndex = combo.Items.Count - 1;
-                saved = true;
+                savedScreenFound = true;
             }
         }
 
@@ -677,7 +677,7 @@ public class Form1 : Form
             combo.SelectedIndex = selectedIndex;
         }
 
-        if (!saved)
+        if (!savedScreenFound)
         {
             warningLabel.Text =
                 "Il monitor salvato non e' disponibile. " +

@@ -26,8 +26,9 @@ public class PlayerTests : IDisposable
         // The program ends its own process here, so it runs as one; Escape in the dialog is "Esci".
         using Process program = Process.Start(new ProcessStartInfo(typeof(Form1).Assembly.Location) { UseShellExecute = false });
 
-        Process.Start("xdotool", "search --sync --onlyvisible --name \"" + DialogTitle + "\" mousemove --window %1 5 5 key Escape")
-            .WaitForExit();
+        // Not waited on by itself: xdotool's --sync waits for the dialog with no end, and the
+        // bounded wait for the program below covers both.
+        using Process escape = Process.Start("xdotool", "search --sync --onlyvisible --name \"" + DialogTitle + "\" mousemove --window %1 5 5 key Escape");
 
         Assert.True(program.WaitForExit(30000), "the program did not end");
         Assert.Equal(0, program.ExitCode);
